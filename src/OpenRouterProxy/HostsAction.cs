@@ -1,0 +1,11 @@
+namespace OpenRouterProxy;
+
+/// <summary>
+/// The action of --hosts enable|disable|status.
+/// </summary>
+public enum HostsAction
+{
+    Enable,
+    Disable,
+    Status
+}
