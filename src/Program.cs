@@ -499,7 +499,10 @@ public class Program
             {
                 FileName = exe,
                 UseShellExecute = true,
-                Verb = "runas"
+                Verb = "runas",
+                // Without it the elevated copy starts in the system folder, where the config,
+                // certificates and generated files would be looked for and written.
+                WorkingDirectory = Directory.GetCurrentDirectory()
             };
 
             // If we are running via `dotnet dll`, ProcessPath might be the dotnet host.

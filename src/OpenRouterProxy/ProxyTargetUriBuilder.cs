@@ -20,8 +20,9 @@ public static class ProxyTargetUriBuilder
             : providerRelativePath + queryString.ToString();
 
         // Only a query string results when the path was just the prefix, e.g. "/api/v1?x=1"
-        // resolves to the base with "?x=1".
-        return new Uri(baseUri, targetPath);
+        // resolves to the base with "?x=1". The "./" keeps the rest a path under api_base, so
+        // extra slashes or a full URI in the request path cannot name another host.
+        return new Uri(baseUri, "./" + targetPath);
     }
 
     private static string EnsureTrailingSlash(string value)

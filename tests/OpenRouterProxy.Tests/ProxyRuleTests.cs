@@ -13,6 +13,8 @@ public class ProxyRuleTests
     [InlineData("https://up.example/base/", "/v1/embeddings", "?a=1", "https://up.example/base/embeddings?a=1")]
     [InlineData("https://up.example/base/", "/api/v1", "?x=1", "https://up.example/base/?x=1")]
     [InlineData("https://up.example/base", "/other/path", "", "https://up.example/base/other/path")]
+    [InlineData("https://up.example/base", "/api/v1//other.example/x", "", "https://up.example/base//other.example/x")]
+    [InlineData("https://up.example/base", "/v1/https://other.example/x", "", "https://up.example/base/https://other.example/x")]
     public void TargetUriIsTheRequestPathRelativeToApiBase(string apiBase, string path, string query, string expected)
     {
         Assert.Equal(new Uri(expected), ProxyTargetUriBuilder.Build(apiBase, new PathString(path), new QueryString(query)));

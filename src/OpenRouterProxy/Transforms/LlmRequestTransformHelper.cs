@@ -63,9 +63,10 @@ public static class LlmRequestTransformHelper
 
         try
         {
-            jsonNode = JsonNode.Parse(body);
-            // A body such as "null" parses to a null node, so this still returns true with both
-            // outputs null; a non-string model value is returned as its JSON text.
+            jsonNode = JsonNode.Parse(body) as JsonObject;
+            // A body that is not an object, such as "null" or an array, leaves a null node, so
+            // this still returns true with both outputs null; a non-string model value is
+            // returned as its JSON text.
             requestedModel = jsonNode?["model"]?.ToString();
             return true;
         }
