@@ -892,18 +892,16 @@ public class Program
 
         Console.WriteLine("--------------------------------------\n");
 
-        ProxyConfig loadedConfig;
-
         Console.WriteLine($"Loading proxy configuration from {configPath}");
         var configText = File.ReadAllText(configPath);
 
         // Deserialize config and verify its validity up-front.
         var jsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         // A JSON literal null yields an empty config with no rules instead of a null singleton.
-        loadedConfig = JsonSerializer.Deserialize<ProxyConfig>(configText, jsonOptions)
+        var loadedConfig = JsonSerializer.Deserialize<ProxyConfig>(configText, jsonOptions)
             ?? new ProxyConfig();
 
-        builder.Services.AddSingleton<ProxyConfig>(loadedConfig);
+        builder.Services.AddSingleton(loadedConfig);
         builder.Services.AddSingleton(new ProxyDiagnosticsOptions
         {
             Verbose = verbose,
